@@ -11,7 +11,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 internal sealed class VoidDesktop : Form
 {
-	private const string ManifestUrl = "https://chat-portal.example/api/desktop.php?action=manifest";
+	private static readonly string ManifestUrl = Environment.GetEnvironmentVariable("VOID_MANIFEST_URL") ?? "https://chat-portal.example/api/desktop.php?action=manifest";
 	private const string FallbackUrl = "https://chat-portal.example/chat.html?desktop=1";
 
 	private readonly WebView2 browser;
